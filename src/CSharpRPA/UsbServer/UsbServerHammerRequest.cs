@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+
+namespace CSharpRPA.UsbServer;
+
+public class UsbServerHammerRequest
+{
+    [Newtonsoft.Json.JsonProperty("usbserver_ip")]
+    public string UsbServerIP { get; set; }
+
+    [Newtonsoft.Json.JsonProperty("usbweb_port")]
+    public string UsbWebPort { get; set; }
+
+    [Newtonsoft.Json.JsonProperty("usb_port_number")]
+    public string UsbPortNumber { get; set; }
+
+    [Newtonsoft.Json.JsonProperty("usbserver_port")]
+    public string UsbServerPort { get; set; }
+}
+
+/// <summary>
+/// Used for sxmh16mr presses; it adds the login token, and UsbPortNumber carries "pwr_N" instead of
+/// a port name.
+/// </summary>
+public class USHammerRequest : UsbServerHammerRequest
+{
+    [Newtonsoft.Json.JsonProperty("token")]
+    public string Token { get; set; }
+}
