@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using CSharpRPA.FileHelpers;
 using NPOI.HSSF.UserModel;
+using Webhook.Toolkit;
 
 // A small flow: a report arrives in a download folder as a DLT export, is turned into CSV, its
-// rows are written into an Excel sheet, and the download folder is cleaned up.
+// rows are written into an Excel sheet, the download folder is cleaned up, and a chat robot
+// (the webhook URL given as the first argument) is told.
 string downloads = Path.Combine(Path.GetTempPath(), "rpa-example-" + Guid.NewGuid().ToString("N"));
 Directory.CreateDirectory(downloads);
 DateTime started = DateTime.Now.AddSeconds(-1);
@@ -29,3 +31,9 @@ Console.WriteLine("Wrote 2 rows into " + book);
 
 DirectoryHelper.RemoveFiles(downloads, "*.dlt");
 Console.WriteLine("Left in the download folder: " + string.Join(", ", Array.ConvertAll(Directory.GetFiles(downloads), Path.GetFileName)));
+
+if (args.Length > 0)
+{
+    WebhookResponse response = new WebhookService(args[0]).SendText("Orders processed: 2");
+    Console.WriteLine($"Told the chat robot: errcode {response.Code}, {response.Message}");
+}
