@@ -23,4 +23,5 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 
 var app = builder.Build();
 Robots.Map(app, settings, deliveries);
+UsbHub.Map(app, settings, deliveries);
 app.Run();

@@ -132,7 +132,7 @@ public static class Robots
     private static JsonNode? Find(JsonNode? robots, string field, string? value) =>
         robots?.AsArray().FirstOrDefault(robot => value != null && (string?)robot?[field] == value);
 
-    private static async Task<JsonNode?> ReadJson(HttpRequest request)
+    internal static async Task<JsonNode?> ReadJson(HttpRequest request)
     {
         try
         {

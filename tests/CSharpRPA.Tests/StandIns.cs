@@ -18,15 +18,15 @@ internal static class StandIns
     /// The body of the last message the service accepted that holds the text, or null.
     /// </summary>
     public static JToken Message(string service, string text) =>
-        Log(service).LastOrDefault(entry => entry["body"]?.ToString(Formatting.None).Contains(text) == true)?["body"];
+        Entries(service).LastOrDefault(entry => entry["body"]?.ToString(Formatting.None).Contains(text) == true)?["body"];
 
     /// <summary>
     /// The last upload to the service of a file of that name (media_id, and file where it is stored).
     /// </summary>
     public static JObject Upload(string service, string fileName) =>
-        Log(service).LastOrDefault(entry => Path.GetFileName((string)entry["file"] ?? "") == fileName);
+        Entries(service).LastOrDefault(entry => Path.GetFileName((string)entry["file"] ?? "") == fileName);
 
-    private static IEnumerable<JObject> Log(string service)
+    public static IEnumerable<JObject> Entries(string service)
     {
         string path = Path.Combine(Environment.GetEnvironmentVariable("STANDINS_LOG"), "delivered.log");
         return File.Exists(path) ? File.ReadAllLines(path).Select(JObject.Parse).Where(entry => (string)entry["service"] == service) : Enumerable.Empty<JObject>();
