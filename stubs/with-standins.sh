@@ -4,6 +4,9 @@
 # - StandIns (the robot services over HTTPS on 127.0.0.1:443, the USB hub on 7001 and 7002),
 #   with a CA made for the run and trusted in Mono's user store under the run's HOME, and the
 #   robot host names mapped to 127.0.0.1 in a private hosts file.
+# - a serial device that echoes what it receives, on a pseudo-terminal linked as /dev/ttyUSB<N>
+#   (SERIAL_PORT), and stubs/serial/ptyioctl.c preloaded into the command so that Mono's SerialPort
+#   can open it.
 # The command runs with HOME, MONO_REGISTRY_PATH and TMPDIR in a folder of the run's own, and
 # STANDINS_LOG (what the stand-ins delivered) and STANDINS_SETTINGS set. It needs root: it works
 # in a mount namespace of its own, so the machine's own files stay as they were.
@@ -18,6 +21,7 @@ pids=()
 stop() {
   [ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null || true
   wait || true
+  [ -z "${serial:-}" ] || rm -f "$serial"
   rm -rf "$run"
 }
 trap stop EXIT
@@ -58,7 +62,15 @@ for host in "${hosts[@]}"; do
   [ "$(getent hosts "$host" | awk '{print $1}')" = 127.0.0.1 ] || { echo "with-standins: $host does not map to 127.0.0.1" >&2; exit 1; }
 done
 
-export STANDINS_LOG="$run/log" STANDINS_SETTINGS="$stubs/StandIns/standins.json"
+gcc -shared -fPIC -o "$run/ptyioctl.so" "$stubs/serial/ptyioctl.c" -ldl
+n=50
+while [ -e "/dev/ttyUSB$n" ] || [ -L "/dev/ttyUSB$n" ]; do n=$((n + 1)); done
+serial=/dev/ttyUSB$n
+socat "PTY,link=$serial,rawer" PIPE &
+pids+=($!)
+for _ in $(seq 50); do [ -e "$serial" ] && break; sleep 0.1; done
+
+export SERIAL_PORT="$serial" STANDINS_LOG="$run/log" STANDINS_SETTINGS="$stubs/StandIns/standins.json"
 status=0
-"$@" || status=$?
+LD_PRELOAD="$run/ptyioctl.so${LD_PRELOAD:+:$LD_PRELOAD}" "$@" || status=$?
 exit $status

@@ -49,6 +49,8 @@ namespace CSharpRPA.SerialHelpers
                 CSerialPort = new SerialPort(portNumber, baudRate, parity, dataBits, stopBits);
                 if (!CSerialPort.IsOpen)
                     CSerialPort.Open();
+                // Mono never raises DataReceived, so a thread of its own reads the port until Close.
+                new Thread(ReceiveMessages) { IsBackground = true }.Start();
                 // Query whether the device is connected
                 CSerialPort.Write("AT\r\n");
                 // Gives the device a second to answer the AT probe; the reply is not read here.
@@ -84,6 +86,38 @@ namespace CSharpRPA.SerialHelpers
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Each read becomes one queued message: its bytes are counted, then TryMessage is woken.
+        /// </summary>
+        private void ReceiveMessages()
+        {
+            var port = CSerialPort;
+            try
+            {
+                while (port.IsOpen)
+                {
+                    int available = port.BytesToRead;
+                    if (available == 0)
+                    {
+                        Thread.Sleep(20);
+                        continue;
+                    }
+                    var buffer = new byte[available];
+                    int count = port.Read(buffer, 0, available);
+                    lock (_mux)
+                    {
+                        _receiveCount += count;
+                    }
+                    _messageQueue.Enqueue(buffer.Take(count).ToArray());
+                    _messageWaitHandle.Set();
+                }
+            }
+            catch (Exception)
+            {
+                // The port was closed while it was being read.
+            }
         }
 
         public void Send(byte[] buffer, int offset, int count)
