@@ -22,9 +22,16 @@ internal static class Helper
             var ps = System.Diagnostics.Process.GetProcesses();
             foreach (var p in ps)
             {
-                if(p.ProcessName == "Encoo.Executor")
+                try
                 {
-                    hasDebugProcessName=true;
+                    if(p.ProcessName == "Encoo.Executor")
+                    {
+                        hasDebugProcessName=true;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process ended after the list was taken, so it has no name to read.
                 }
 
             }
