@@ -7,6 +7,9 @@
 # - a serial device that echoes what it receives, on a pseudo-terminal linked as /dev/ttyUSB<N>
 #   (SERIAL_PORT), and stubs/serial/ptyioctl.c preloaded into the command so that Mono's SerialPort
 #   can open it.
+# - real servers on loopback: Debian's pyftpdlib (FTP_PORT, FTP_USER, FTP_PASSWORD, serving
+#   FTP_ROOT) and OpenSSH's sshd (SFTP_PORT, SFTP_USER, SFTP_PASSWORD, home SFTP_ROOT), with a
+#   config, host key and user of the run's own; the user exists only in the namespace.
 # The command runs with HOME, MONO_REGISTRY_PATH and TMPDIR in a folder of the run's own, and
 # STANDINS_LOG (what the stand-ins delivered) and STANDINS_SETTINGS set. It needs root: it works
 # in a mount namespace of its own, so the machine's own files stay as they were.
@@ -22,6 +25,7 @@ stop() {
   [ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null || true
   wait || true
   [ -z "${serial:-}" ] || rm -f "$serial"
+  [ -z "${made_sshd_dir:-}" ] || rmdir /run/sshd
   rm -rf "$run"
 }
 trap stop EXIT
@@ -69,6 +73,45 @@ serial=/dev/ttyUSB$n
 socat "PTY,link=$serial,rawer" PIPE &
 pids+=($!)
 for _ in $(seq 50); do [ -e "$serial" ] && break; sleep 0.1; done
+
+free_port() {
+  /usr/bin/python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'
+}
+
+export FTP_PORT=$(free_port) FTP_USER=rpaftp FTP_PASSWORD=$(openssl rand -hex 12) FTP_ROOT="$run/ftp"
+mkdir -p "$FTP_ROOT"
+/usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p "$FTP_PORT" -w -d "$FTP_ROOT" -u "$FTP_USER" -P "$FTP_PASSWORD" \
+  >"$run/ftp.log" 2>&1 &
+pids+=($!)
+
+export SFTP_PORT=$(free_port) SFTP_USER=rpasftp SFTP_PASSWORD=$(openssl rand -hex 12) SFTP_ROOT="$run/sftp"
+uid=64100
+while getent passwd "$uid" >/dev/null; do uid=$((uid + 1)); done
+chmod 755 "$run"
+mkdir -p "$SFTP_ROOT"
+chown "$uid" "$SFTP_ROOT"
+cp /etc/passwd "$run/passwd"
+cp /etc/shadow "$run/shadow"
+echo "$SFTP_USER:x:$uid:65534::$SFTP_ROOT:/bin/sh" >> "$run/passwd"
+echo "$SFTP_USER:$(openssl passwd -6 "$SFTP_PASSWORD"):19000:0:99999:7:::" >> "$run/shadow"
+mount --bind "$run/passwd" /etc/passwd
+mount --bind "$run/shadow" /etc/shadow
+ssh-keygen -q -t ed25519 -N '' -f "$run/ssh_host_key"
+cat > "$run/sshd_config" <<CONFIG
+ListenAddress 127.0.0.1
+Port $SFTP_PORT
+HostKey $run/ssh_host_key
+PidFile $run/sshd.pid
+AllowUsers $SFTP_USER
+PasswordAuthentication no
+KbdInteractiveAuthentication yes
+UsePAM yes
+Subsystem sftp internal-sftp
+CONFIG
+[ -d /run/sshd ] || { mkdir -p /run/sshd && made_sshd_dir=1; }
+/usr/sbin/sshd -D -e -f "$run/sshd_config" 2>"$run/sshd.log" &
+pids+=($!)
+wait_for "$FTP_PORT" "$SFTP_PORT"
 
 export SERIAL_PORT="$serial" STANDINS_LOG="$run/log" STANDINS_SETTINGS="$stubs/StandIns/standins.json"
 status=0
