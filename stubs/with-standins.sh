@@ -16,7 +16,9 @@
 set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
 if [ -z "${STANDINS_NAMESPACE:-}" ]; then
-  exec env STANDINS_NAMESPACE=1 unshare --mount --propagation private bash "$0" "$@"
+  sudo=""
+  [ "$(id -u)" -eq 0 ] || sudo="sudo -E"
+  exec $sudo env PATH="$PATH" STANDINS_NAMESPACE=1 unshare --mount --propagation private bash "$0" "$@"
 fi
 
 run=$(mktemp -d)
