@@ -188,5 +188,5 @@ public static class Robots
     private static IResult Reply(int code, string message) =>
         Answer(new JsonObject { ["errcode"] = code, ["errmsg"] = message });
 
-    private static IResult Answer(JsonObject answer) => Results.Content(answer.ToJsonString(), "application/json");
+    internal static IResult Answer(JsonObject answer) => Results.Content(answer.ToJsonString(), "application/json");
 }

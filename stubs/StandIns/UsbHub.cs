@@ -87,7 +87,7 @@ public static class UsbHub
                         ["ip"] = new JsonArray("127.0.0.1")
                     });
                 }
-                return Results.Content(new JsonObject { ["code"] = "0", ["message"] = "ok", ["deviecList"] = list }.ToJsonString(), "application/json");
+                return Robots.Answer(new JsonObject { ["code"] = "0", ["message"] = "ok", ["deviecList"] = list });
             }).RequireHost("*:7001");
         }
 
@@ -106,7 +106,7 @@ public static class UsbHub
                 response.Headers.SetCookie = $"USBSESSION={sessionId}; path=/; HttpOnly";
             }
             deliveries.Log(new JsonObject { ["service"] = "usbserver", ["event"] = "login", ["status"] = status });
-            return Results.Content(answer.ToJsonString(), "application/json");
+            return Robots.Answer(answer);
         }).RequireHost("*:7002");
 
         app.MapPost("/user_authorize/logout", (HttpRequest request) =>
@@ -114,7 +114,7 @@ public static class UsbHub
             string? sessionId = request.Cookies["USBSESSION"];
             if (sessionId == null || !sessions.TryRemove(sessionId, out _)) return Results.Unauthorized();
             deliveries.Log(new JsonObject { ["service"] = "usbserver", ["event"] = "logout" });
-            return Results.Content(new JsonObject { ["status"] = 1 }.ToJsonString(), "application/json");
+            return Robots.Answer(new JsonObject { ["status"] = 1 });
         }).RequireHost("*:7002");
 
         var serverClicks = new ConcurrentDictionary<string, int>();
@@ -134,5 +134,5 @@ public static class UsbHub
     }
 
     private static IResult Answer(string code, string message) =>
-        Results.Content(new JsonObject { ["code"] = code, ["message"] = message }.ToJsonString(), "application/json");
+        Robots.Answer(new JsonObject { ["code"] = code, ["message"] = message });
 }
