@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using CSharpRPA.SerialHelpers;
 using Xunit;
@@ -13,21 +12,6 @@ public class SerialClientTests
 {
     private static readonly string Port = Environment.GetEnvironmentVariable("SERIAL_PORT");
 
-    /// <summary>
-    /// Collects messages for up to five seconds. TryMessage may give null early when an earlier
-    /// signal is left over, so one null does not end the wait.
-    /// </summary>
-    private static string Receive(SerialClient client, int count)
-    {
-        var received = new List<byte>();
-        DateTime end = DateTime.Now.AddSeconds(5);
-        while (received.Count < count && DateTime.Now < end)
-        {
-            received.AddRange(client.TryMessage(500) ?? new byte[0]);
-        }
-        return Encoding.ASCII.GetString(received.ToArray());
-    }
-
     [Fact]
     public void SerialClient_ExchangesBytesWithTheDeviceAndCountsThem()
     {
@@ -35,14 +19,15 @@ public class SerialClientTests
         Assert.NotNull(client.Connect(Port));
         try
         {
-            Assert.Equal("AT\r\n", Receive(client, 4));
+            Assert.Equal("AT\r\n", Encoding.ASCII.GetString(client.TryMessage(2000)));
             Assert.Equal(4, client.ReceiveCount);
 
-            client.Send(Encoding.ASCII, "ping");
+            client.Send(Encoding.ASCII, "READ TEMP\r\n");
+            Assert.Equal("READ TEMP\r\n", Encoding.ASCII.GetString(client.TryMessage(3000)));
             client.Send(new byte[] { 0x41, 0x42, 0x43, 0x44 }, 1, 2);
-            Assert.Equal(6, client.SendCount);
-            Assert.Equal("pingBC", Receive(client, 6));
-            Assert.Equal(10, client.ReceiveCount);
+            Assert.Equal("BC", Encoding.ASCII.GetString(client.TryMessage(3000)));
+            Assert.Equal(13, client.SendCount);
+            Assert.Equal(17, client.ReceiveCount);
 
             client.ClearCount();
             Assert.Equal(0, client.SendCount);

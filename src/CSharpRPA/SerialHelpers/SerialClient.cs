@@ -76,9 +76,10 @@ namespace CSharpRPA.SerialHelpers
             {
                 return message;
             }
-            // The auto-reset signal can wake this caller after another one took the message, so
-            // the second dequeue may still come back empty and return null.
-            if (_messageWaitHandle.WaitOne(millisecondsToTimeout))
+            // A signal left over from a message already taken can wake the wait with nothing queued,
+            // so it waits again for the time that is left.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (_messageWaitHandle.WaitOne(millisecondsToTimeout < 0 ? -1 : Math.Max(0, millisecondsToTimeout - (int)watch.ElapsedMilliseconds)))
             {
                 if (_messageQueue.TryDequeue(out message))
                 {
