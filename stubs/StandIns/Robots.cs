@@ -25,10 +25,10 @@ public static class Robots
 
         app.MapPost("/robot/send", async (HttpRequest request) =>
         {
-            var query = Query(request);
-            JsonNode? robot = Find(settings["dingtalk"], "token", query.GetValueOrDefault("access_token"));
+            var query = request.Query;
+            JsonNode? robot = Find(settings["dingtalk"], "token", (string?)query["access_token"]);
             if (robot == null) return Reply(300001, "access_token not exist");
-            if (!SignatureHolds(robot, query.GetValueOrDefault("timestamp"), query.GetValueOrDefault("sign"))) return Reply(310000, "sign not match");
+            if (!SignatureHolds(robot, (string?)query["timestamp"], (string?)query["sign"])) return Reply(310000, "sign not match");
             JsonNode? body = await ReadJson(request);
             string? type = (string?)body?["msgtype"];
             string? text = type == "text" ? (string?)body?["text"]?["content"] : type == "markdown" ? (string?)body?["markdown"]?["text"] : null;
@@ -40,9 +40,9 @@ public static class Robots
 
         app.MapGet("/gettoken", (HttpRequest request) =>
         {
-            var query = Query(request);
-            JsonNode? robot = Find(settings["dingtalk"], "appKey", query.GetValueOrDefault("appkey"));
-            if (robot == null || (string?)robot["appSecret"] != query.GetValueOrDefault("appsecret")) return Reply(40089, "invalid appkey or appsecret");
+            var query = request.Query;
+            JsonNode? robot = Find(settings["dingtalk"], "appKey", (string?)query["appkey"]);
+            if (robot == null || (string?)robot["appSecret"] != (string?)query["appsecret"]) return Reply(40089, "invalid appkey or appsecret");
             string token = Guid.NewGuid().ToString("N");
             tokens[token] = (string)robot["appKey"]!;
             return Answer(new JsonObject { ["errcode"] = 0, ["errmsg"] = "ok", ["access_token"] = token, ["expires_in"] = 7200 });
@@ -50,7 +50,7 @@ public static class Robots
 
         app.MapPost("/media/upload", async (HttpRequest request) =>
         {
-            if (!tokens.TryGetValue(Query(request).GetValueOrDefault("access_token") ?? "", out string? appKey)) return Reply(40014, "invalid access_token");
+            if (!tokens.TryGetValue((string?)request.Query["access_token"] ?? "", out string? appKey)) return Reply(40014, "invalid access_token");
             IFormFile? media = request.HasFormContentType ? (await request.ReadFormAsync()).Files["media"] : null;
             if (media == null) return Reply(40035, "missing media");
             using var content = new MemoryStream();
@@ -61,7 +61,7 @@ public static class Robots
 
         app.MapPost("/cgi-bin/webhook/send", async (HttpRequest request) =>
         {
-            JsonNode? robot = Find(settings["wecom"], "key", Query(request).GetValueOrDefault("key"));
+            JsonNode? robot = Find(settings["wecom"], "key", (string?)request.Query["key"]);
             if (robot == null) return Reply(93000, "invalid webhook url");
             JsonNode? body = await ReadJson(request);
             switch ((string?)body?["msgtype"])
@@ -90,10 +90,10 @@ public static class Robots
 
         app.MapPost("/cgi-bin/webhook/upload_media", async (HttpRequest request) =>
         {
-            var query = Query(request);
-            JsonNode? robot = Find(settings["wecom"], "key", query.GetValueOrDefault("key"));
+            var query = request.Query;
+            JsonNode? robot = Find(settings["wecom"], "key", (string?)query["key"]);
             if (robot == null) return Reply(93000, "invalid webhook url");
-            if (query.GetValueOrDefault("type") != "file") return Reply(40004, "invalid media type");
+            if ((string?)query["type"] != "file") return Reply(40004, "invalid media type");
             using var body = new MemoryStream();
             await request.Body.CopyToAsync(body);
             var upload = ParseUpload(request.ContentType, body.ToArray());
@@ -113,20 +113,6 @@ public static class Robots
             if (!HasKeyword(robot, text)) return Reply(19024, "keywords not in content");
             return Deliver(deliveries, "feishu", robot, "id", body!);
         }).RequireHost(Feishu);
-    }
-
-    /// <summary>
-    /// The query as the caller writes it: values are unescaped, but a '+' stays a '+'.
-    /// </summary>
-    private static Dictionary<string, string> Query(HttpRequest request)
-    {
-        var query = new Dictionary<string, string>();
-        foreach (string pair in (request.QueryString.Value ?? "").TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
-        {
-            string[] parts = pair.Split('=', 2);
-            query[Uri.UnescapeDataString(parts[0])] = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : "";
-        }
-        return query;
     }
 
     private static JsonNode? Find(JsonNode? robots, string field, string? value) =>

@@ -54,6 +54,11 @@ public class WebhookServiceTests
         wecom.AtAll = true;
 
         Assert.Equal(0, new WebhookService(ding).SendText(text).Code);
+        // Each signed send has a new timestamp, so a new signature; in ten, one holding a '+' is near certain.
+        for (int i = 0; i < 10; i++)
+        {
+            Assert.Equal(0, new WebhookService(DingConfig()).SendText(Unique()).Code);
+        }
         Assert.Equal(0, new WebhookService(wecom).SendText(text).Code);
         Assert.Equal(0, new WebhookService(FeishuConfig()).SendText(text).Code);
 

@@ -142,7 +142,8 @@ namespace Webhook.Toolkit
 
                 // This appends with '&', so the configured URL must already carry a query string.
                 // The timestamp is in milliseconds, and the same value is both signed and sent.
-                url += $"&timestamp={serverTimeStamp}&sign={salt}";
+                // The Base64 sign is URL-encoded, since a '+' in a query string reads as a space.
+                url += $"&timestamp={serverTimeStamp}&sign={System.Web.HttpUtility.UrlEncode(salt)}";
             }
 
             // The keyword and a space go in front of the text. Keyword "alert" with content "done"
