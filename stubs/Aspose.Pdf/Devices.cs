@@ -1,6 +1,4 @@
 // Part of the Aspose.PDF stand-in (see Document.cs): renders a page with poppler's pdftoppm.
-using System;
-using System.Diagnostics;
 using System.IO;
 using UglyToad.PdfPig.Writer;
 
@@ -33,35 +31,17 @@ namespace Aspose.Pdf.Devices
         /// </summary>
         public void Process(Page page, Stream output)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
+            Document.InTempFolder(folder =>
             {
                 string pdfPath = Path.Combine(folder, "page.pdf");
                 File.WriteAllBytes(pdfPath, Document.Write(new[] { page }, PdfWriterType.Default));
-                var startInfo = new ProcessStartInfo("pdftoppm", $"-jpeg -jpegopt quality={_quality} -r {_resolution.Value} -singlefile \"{pdfPath}\" \"{Path.Combine(folder, "page")}\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardError = true
-                };
-                using (var process = System.Diagnostics.Process.Start(startInfo))
-                {
-                    string error = process.StandardError.ReadToEnd();
-                    process.WaitForExit();
-                    if (process.ExitCode != 0)
-                    {
-                        throw new InvalidOperationException("pdftoppm failed: " + error);
-                    }
-                }
+                Document.Run("pdftoppm", $"-jpeg -jpegopt quality={_quality} -r {_resolution.Value} -singlefile \"{pdfPath}\" \"{Path.Combine(folder, "page")}\"");
                 using (FileStream picture = File.OpenRead(Path.Combine(folder, "page.jpg")))
                 {
                     picture.CopyTo(output);
                 }
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+                return output;
+            });
         }
     }
 }

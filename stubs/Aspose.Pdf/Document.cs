@@ -2,11 +2,13 @@
 // that PdfHelper calls, written from PdfHelper, and hands the work on: PdfPig reads text, copies
 // pages, places images and writes files; poppler's pdftoppm renders pages (Devices.JpegDevice).
 // Every save writes the document anew from its pages, so objects and streams that no page uses
-// are never carried over. Images are copied as they are: CompressImages and ImageQuality are
-// taken but not applied.
+// are never carried over. After OptimizeResources with CompressImages, saves go on through
+// ghostscript's pdfwrite, which writes every image again as a JPEG of ImageQuality.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
@@ -19,6 +21,8 @@ namespace Aspose.Pdf
         private readonly string _fileName;
         private readonly PdfDocument _source;
         private PdfWriterType _writerType = PdfWriterType.Default;
+        // The JPEG quality of the images that saves write; 0 copies images as they are.
+        private int _imageQuality;
 
         public PageCollection Pages { get; } = new PageCollection();
 
@@ -44,6 +48,10 @@ namespace Aspose.Pdf
             {
                 _writerType = PdfWriterType.ObjectInMemoryDedup;
             }
+            if (options.CompressImages)
+            {
+                _imageQuality = options.ImageQuality;
+            }
         }
 
         public void Save()
@@ -53,7 +61,61 @@ namespace Aspose.Pdf
 
         public void Save(string outputFileName)
         {
-            File.WriteAllBytes(outputFileName, Write(Pages, _writerType));
+            byte[] pdf = Write(Pages, _writerType);
+            File.WriteAllBytes(outputFileName, _imageQuality > 0 ? CompressImages(pdf, _imageQuality) : pdf);
+        }
+
+        /// <summary>
+        /// Rewrites the file with ghostscript, every colour and grey image (JPEGs too) encoded
+        /// anew as a JPEG of that quality, at its size and place.
+        /// </summary>
+        private static byte[] CompressImages(byte[] pdf, int quality)
+        {
+            // pdfwrite scales the base JPEG tables by QFactor, as libjpeg scales them for a quality.
+            string qFactor = (quality >= 50 ? (200 - 2 * quality) / 100.0 : 50.0 / quality).ToString(CultureInfo.InvariantCulture);
+            string dict = $"<< /QFactor {qFactor} /Blend 1 /HSamples [2 1 1 2] /VSamples [2 1 1 2] >>";
+            return InTempFolder(folder =>
+            {
+                string input = Path.Combine(folder, "in.pdf"), output = Path.Combine(folder, "out.pdf");
+                File.WriteAllBytes(input, pdf);
+                Run("gs", "-q -dNOPAUSE -dBATCH -dSAFER -sDEVICE=pdfwrite -dPassThroughJPEGImages=false -dPassThroughJPXImages=false " +
+                    "-dAutoFilterColorImages=false -dAutoFilterGrayImages=false -dColorImageFilter=/DCTEncode -dGrayImageFilter=/DCTEncode " +
+                    $"-dDownsampleColorImages=false -dDownsampleGrayImages=false -dDownsampleMonoImages=false -o \"{output}\" " +
+                    $"-c \"<< /ColorImageDict {dict} /GrayImageDict {dict} >> setdistillerparams\" -f \"{input}\"");
+                return File.ReadAllBytes(output);
+            });
+        }
+
+        internal static T InTempFolder<T>(Func<string, T> work)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                return work(folder);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        internal static void Run(string program, string arguments)
+        {
+            var startInfo = new ProcessStartInfo(program, arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(startInfo))
+            {
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(program + " failed: " + error);
+                }
+            }
         }
 
         internal static byte[] Write(IEnumerable<Page> pages, PdfWriterType writerType)

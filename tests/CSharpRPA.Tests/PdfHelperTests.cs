@@ -1,7 +1,9 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using CSharpRPA.FileHelpers;
@@ -18,13 +20,20 @@ public class PdfHelperTests
 {
     private static readonly string[] Texts = { "First page alpha", "Second page beta", "Third page gamma" };
 
-    private static string MakePdf(string name, int pages, string unusedStream = null)
+    private static readonly PdfRectangle PhotoPlace = new PdfRectangle(72, 100, 472, 400);
+
+    private static string MakePdf(string name, int pages, string unusedStream = null, byte[] photo = null)
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
         foreach (string text in Texts.Take(pages))
         {
-            builder.AddPage(PageSize.A4).AddText(text, 24, new PdfPoint(72, 700), font);
+            var page = builder.AddPage(PageSize.A4);
+            page.AddText(text, 24, new PdfPoint(72, 700), font);
+            if (photo != null && text == Texts[0])
+            {
+                page.AddJpeg(photo, PhotoPlace);
+            }
         }
         string path = Path.Combine(TestFolder.Create(), name);
         File.WriteAllBytes(path, builder.Build());
@@ -48,6 +57,33 @@ public class PdfHelperTests
         string obj = $"{size} 0 obj\n<< /Length {payload.Length} >>\nstream\n{payload}\nendstream\nendobj\n";
         string update = $"\n{obj}xref\n{size} 1\n{offset:D10} 00000 n \ntrailer\n<< /Size {size + 1} /Root {root} /Prev {prev} >>\nstartxref\n{offset + obj.Length}\n%%EOF\n";
         File.AppendAllText(path, update, Encoding.ASCII);
+    }
+
+    /// <summary>
+    /// A 1600x1200 photo-like picture (gradients with grain) as a quality-100 JPEG.
+    /// </summary>
+    private static byte[] Photo()
+    {
+        const int width = 1600, height = 1200;
+        var random = new Random(1);
+        var pixels = new byte[width * height * 3];
+        for (int i = 0; i < pixels.Length; i++)
+        {
+            int x = i / 3 % width, y = i / 3 / width;
+            pixels[i] = (byte)Math.Max(0, Math.Min(255, (i % 3 == 0 ? x / 7 : i % 3 == 1 ? y / 5 : 128) + random.Next(-24, 24)));
+        }
+        using var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+        var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+        for (int y = 0; y < height; y++)
+        {
+            Marshal.Copy(pixels, y * width * 3, data.Scan0 + y * data.Stride, width * 3);
+        }
+        bitmap.UnlockBits(data);
+        var jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
+        var quality = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L) } };
+        using var stream = new MemoryStream();
+        bitmap.Save(stream, jpeg, quality);
+        return stream.ToArray();
     }
 
     private static string[] PageTexts(string path)
@@ -136,14 +172,20 @@ public class PdfHelperTests
     }
 
     [Fact]
-    public void Compress_DropsWhatNoPageUsesAndKeepsThePages()
+    public void Compress_ReencodesImagesDropsWhatNoPageUsesAndKeepsThePages()
     {
-        string input = MakePdf("big.pdf", 3, new string('x', 20000));
+        string unused = new string('x', 20000);
+        string input = MakePdf("photo.pdf", 2, unused, Photo());
         string output = Path.Combine(Path.GetDirectoryName(input), "small.pdf");
 
         PdfHelper.Compress(input, output);
 
+        Assert.InRange(new FileInfo(output).Length, 0, new FileInfo(input).Length / 2);
+        Assert.DoesNotContain(unused, Encoding.ASCII.GetString(File.ReadAllBytes(output)));
         Assert.Equal(PageTexts(input), PageTexts(output));
-        Assert.True(new FileInfo(output).Length < new FileInfo(input).Length);
+        using var document = PdfDocument.Open(output);
+        var image = Assert.Single(document.GetPage(1).GetImages());
+        Assert.Equal((PhotoPlace.Left, PhotoPlace.Bottom, PhotoPlace.Width, PhotoPlace.Height), (Math.Round(image.Bounds.Left), Math.Round(image.Bounds.Bottom), Math.Round(image.Bounds.Width), Math.Round(image.Bounds.Height)));
+        Assert.Empty(document.GetPage(2).GetImages());
     }
 }
