@@ -9,7 +9,8 @@
 #   can open it.
 # - real servers on loopback: Debian's pyftpdlib (FTP_PORT, FTP_USER, FTP_PASSWORD, serving
 #   FTP_ROOT) and OpenSSH's sshd (SFTP_PORT, SFTP_USER, SFTP_PASSWORD, home SFTP_ROOT), with a
-#   config, host key and user of the run's own; the user exists only in the namespace.
+#   config, host key (its fingerprint in SFTP_HOSTKEY) and user of the run's own; the user exists
+#   only in the namespace.
 # The command runs with HOME, MONO_REGISTRY_PATH and TMPDIR in a folder of the run's own, and
 # STANDINS_LOG (what the stand-ins delivered) and STANDINS_SETTINGS set. It needs root: it works
 # in a mount namespace of its own, so the machine's own files stay as they were.
@@ -99,6 +100,7 @@ echo "$SFTP_USER:$(openssl passwd -6 "$SFTP_PASSWORD"):19000:0:99999:7:::" >> "$
 mount --bind "$run/passwd" /etc/passwd
 mount --bind "$run/shadow" /etc/shadow
 ssh-keygen -q -t ed25519 -N '' -f "$run/ssh_host_key"
+export SFTP_HOSTKEY=$(ssh-keygen -lf "$run/ssh_host_key.pub" | awk '{print $2}')
 cat > "$run/sshd_config" <<CONFIG
 ListenAddress 127.0.0.1
 Port $SFTP_PORT

@@ -14,7 +14,8 @@ public class FileTransferTests
 
     private static FtpFileProxy Ftp(string password) => new FtpFileProxy(Env("FTP_USER"), password, "127.0.0.1", int.Parse(Env("FTP_PORT")));
 
-    private static SFtpFileProxy Sftp(string password) => new SFtpFileProxy(Env("SFTP_USER"), password, "127.0.0.1", int.Parse(Env("SFTP_PORT")));
+    private static SFtpFileProxy Sftp(string password, string hostKey = null) =>
+        new SFtpFileProxy(Env("SFTP_USER"), password, "127.0.0.1", int.Parse(Env("SFTP_PORT"))) { HostKeyFingerprint = hostKey ?? Env("SFTP_HOSTKEY") };
 
     private static string MakeFile()
     {
@@ -47,6 +48,16 @@ public class FileTransferTests
 
         Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(folder, "a", "b", "report.bin")));
         Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(folder, "top.bin")));
+    }
+
+    [Fact]
+    public void SftpUploadFile_RefusesAServerWithAnotherHostKey()
+    {
+        string file = MakeFile();
+        string folder = Path.Combine(Env("SFTP_ROOT"), Guid.NewGuid().ToString("N"));
+
+        Assert.False(Sftp(Env("SFTP_PASSWORD"), "SHA256:" + new string('A', 43)).UploadFile(file, $"{folder}/report.bin"));
+        Assert.False(Directory.Exists(folder));
     }
 
     [Fact]

@@ -11,13 +11,20 @@ namespace CSharpRPA.FileHelpers
 	{
 		public string ServerIp { get; set; }
 
-		public int ServerPort { get; set; } = 21;
+		public int ServerPort { get; set; } = 22;
 
 		public string UserId { get; set; }
 
 		public string Password { get; set; }
 
-		public SFtpFileProxy(string userId, string password, string server, int port = 21)
+		/// <summary>
+		/// The server's host key as `ssh-keygen -lf` prints it, such as "SHA256:" and 43 Base64
+		/// characters. A server showing any other key, or any key while this is unset, is refused
+		/// before the password is sent.
+		/// </summary>
+		public string HostKeyFingerprint { get; set; }
+
+		public SFtpFileProxy(string userId, string password, string server, int port = 22)
 		{
 			UserId = userId;
 			Password = password;
@@ -45,6 +52,7 @@ namespace CSharpRPA.FileHelpers
 			{
 				using (SftpClient sftpClient = new SftpClient(connectionInfo))
 				{
+					sftpClient.HostKeyReceived += HandleHostKey;
 					sftpClient.Connect();
 					// Creates each missing level in turn: "/a/b" splits into "", "a" and "b" and
 					// yields "/a" then "/a/b".
@@ -81,6 +89,15 @@ namespace CSharpRPA.FileHelpers
 				Helper.WriteLine(ex.Message);
 				Console.WriteLine(ex);
 				return false;
+			}
+		}
+
+		private void HandleHostKey(object sender, HostKeyEventArgs e)
+		{
+			e.CanTrust = "SHA256:" + e.FingerPrintSHA256 == HostKeyFingerprint;
+			if (!e.CanTrust)
+			{
+				Helper.WriteLine("主机密钥不受信任 - SHA256:" + e.FingerPrintSHA256);
 			}
 		}
 
