@@ -22,6 +22,8 @@ public class UsbClientTests
     public void ConnectPort_Sxmh16ConnectsAndChecksTheDeviceThenDisconnects()
     {
         UsbClient client = Client("sxmh16");
+        // A client of another type leaves this one's URLs as they are.
+        Client("sxmh52");
 
         UsbResponse connected = client.ConnectPort("B5-1-1");
         Assert.True(connected.IsSuccess, connected.Message);
@@ -75,11 +77,12 @@ public class UsbClientTests
     [Fact]
     public void HammerClick_GoesToTheLocalServiceOrThroughTheUsbServersLogin()
     {
-        // An sxmh16mr client leaves the shared click URL at the USB server, so sxmh16 goes first.
-        Assert.Equal("clicked B2-1-1, 1 clicks", Client("sxmh16").HammerClick("B2-1-1").Message);
+        UsbClient local = Client("sxmh16");
+        UsbClient server = Client("sxmh16mr");
+        Assert.Equal("clicked B2-1-1, 1 clicks", local.HammerClick("B2-1-1").Message);
 
         UsbServerBase.Password = (string)StandIns.Settings["usbHub"]["password"];
-        UsbResponse click = Client("sxmh16mr").HammerClick("3");
+        UsbResponse click = server.HammerClick("3");
         Assert.True(click.IsSuccess, click.Message);
         Assert.Equal("clicked pwr_3, 1 clicks", click.Message);
         Assert.Equal(new[] { "login", "click", "logout" }, StandIns.Entries("usbserver").Select(e => (string)e["event"]).Reverse().Take(3).Reverse());

@@ -11,13 +11,13 @@ namespace CSharpRPA.UsbServer;
 public class UsbClient : UsbServerBase
 {
     /// <summary>
-    /// These URLs are static and shared by all instances, so each constructor overwrites them for
-    /// every client; an unknown deviceType leaves them as they were.
+    /// Each client keeps the URLs of its own deviceType; an unknown deviceType leaves them as
+    /// they are here.
     /// </summary>
-    private static string URL_CONNECT_REQUEST = "";
+    private string URL_CONNECT_REQUEST = "";
     private static string URL_POWER_REQUEST = "http://localhost:7001/usbapi/usbpower";
-    private static string URL_CLICK_REQUEST = "http://localhost:7001/usbapi/hammer/click";
-    private static string URL_GET_DEVICE_LIST = "";
+    private string URL_CLICK_REQUEST = "http://localhost:7001/usbapi/hammer/click";
+    private string URL_GET_DEVICE_LIST = "";
 
     public string DeviceType { get; set; }
     public string USB_SERVER_IP { get; set; }
@@ -32,7 +32,8 @@ public class UsbClient : UsbServerBase
 
     /// <summary>
     /// Numeric sxmh16mr ports map by 1-based position, so "3" becomes "B5-1-3" and "5" becomes
-    /// "B7-1-1"; reordering changes both that mapping and the pwr_N numbers.
+    /// "B7-1-1", while a number outside the list is sent as it is; reordering changes both that
+    /// mapping and the pwr_N numbers.
     /// </summary>
     public static List<string> PortNameList = new List<string>() {
             "B5-1-1", "B5-1-2", "B5-1-3", "B5-1-4",
@@ -69,8 +70,7 @@ public class UsbClient : UsbServerBase
                 // sxmh16mr ignores useHammer for connect.
                 URL_CONNECT_REQUEST = "http://localhost:7001/usbapi/sync/connect";
                 URL_GET_DEVICE_LIST = "http://localhost:7001/usbapi/getDeviceList";
-                // Presses go straight to the USB server's address, not localhost, and this static
-                // value stays in place for later clients.
+                // Presses go straight to the USB server's address, not localhost.
                 URL_CLICK_REQUEST = "http://" + usbServerIP + "/usbapi/hammer/click";
                 break;
         }
@@ -137,9 +137,12 @@ public class UsbClient : UsbServerBase
             // A name not in PortNameList gives -1 here, which is sent as "pwr_0"; "B7-1-2" gives
             // "pwr_6".
             int idx = PortNameList.IndexOf(port);
-            // When login fails, Token and Cookie are null; the click then fails inside its try and
-            // comes back as an error result.
+            // When login fails, no click or logout is sent, and the login's message comes back.
             var loginRes = Login();
+            if (!loginRes.IsSuccess)
+            {
+                return new UsbResponse() { Code = "-1", Message = loginRes.Message };
+            }
             var request = new USHammerRequest { Token = loginRes.Token, UsbServerIP = USB_SERVER_IP, UsbWebPort = "80", UsbServerPort = USB_SERVER_PORT, UsbPortNumber = $"pwr_{idx + 1}" };
             var clickResponse = ServerRequest(request, URL_CLICK_REQUEST, "按压", port, loginRes.Cookie);
 
@@ -174,7 +177,7 @@ public class UsbClient : UsbServerBase
     private string ConvertPortName(string port)
     {
         //若="sxmh16mr", 且port为数字，则需要进行转换
-        if (DeviceType == "sxmh16mr" && int.TryParse(port, out var sIdx))
+        if (DeviceType == "sxmh16mr" && int.TryParse(port, out var sIdx) && sIdx >= 1 && sIdx <= PortNameList.Count)
         {
             port = PortNameList[sIdx - 1];
         }
@@ -233,8 +236,7 @@ public class UsbClient : UsbServerBase
                         {
                             Thread.Sleep(3000);
                             // A fresh client with one attempt is used so the check does not
-                            // multiply retries; its constructor rewrites the static URLs with the
-                            // same settings.
+                            // multiply retries.
                             var res = new UsbClient(DeviceType, UseHammer, USB_SERVER_IP, USB_SERVER_PORT, USB_WEB_PORT, 1)
                             .GetDeviceList();
                             if (res.IsSuccess)
@@ -382,7 +384,7 @@ public class UsbClient : UsbServerBase
     }
 
     /// <summary>
-    /// Best effort: errors are logged and never thrown; a null cookie ends up here too.
+    /// Best effort: errors are logged and never thrown.
     /// </summary>
     private void Logout(string cookie)
     {
