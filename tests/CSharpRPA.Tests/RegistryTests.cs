@@ -40,9 +40,12 @@ public class RegistryTests
 
         using RegistryKey domains = Registry.CurrentUser.OpenSubKey(Domains);
         Assert.Equal(count, domains.SubKeyCount);
-        foreach (string site in new[] { "https://www.portal.example", "https://open.portal.example", "https://*.portal.example", "https://*.cfca.com.cn" })
+        Assert.Equal(2, count);
+        foreach (string site in new[] { @"portal.example\www", @"portal.example\open", "portal.example", "cfca.com.cn" })
         {
-            Assert.NotNull(domains.OpenSubKey(site));
+            using RegistryKey key = domains.OpenSubKey(site);
+            Assert.Equal(2, key.GetValue("https"));
+            Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("https"));
         }
     }
 
