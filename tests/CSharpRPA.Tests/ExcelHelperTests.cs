@@ -61,13 +61,16 @@ public class ExcelHelperTests
     }
 
     [Fact]
-    public void UpdateCellValue_SetsTheNamedCellOfTheNamedSheet()
+    public void UpdateCellValue_SetsTheNamedCellOfTheNamedSheetAndKeepsTextFormulas()
     {
-        string path = MakeWorkbook(new[] { "a", "b" });
+        string path = MakeWorkbook(new[] { "a", "b" }, "A1&\"!\"");
 
         ExcelHelper.UpdateCellValue(path, "C2", 42, sheetIndex: 5, sheetName: "Data", cellType: "numeric");
 
         Assert.Equal(42, ReadSheet(path).GetRow(1).GetCell(2).NumericCellValue);
+        ICell formula = ReadSheet(path).GetRow(0).GetCell(3);
+        Assert.Equal("A1&\"!\"", formula.CellFormula);
+        Assert.Equal("a!", formula.StringCellValue);
     }
 
     [Fact]

@@ -67,16 +67,15 @@ namespace CSharpRPA.FileHelpers
 				}
 			}
 			HSSFFormulaEvaluator hSSFFormulaEvaluator = new HSSFFormulaEvaluator(hssfWorkbook);
-			// Formula cells are overwritten with their evaluated number, so the saved sheet keeps
-			// values, not formulas.
+			// Formula cells keep their formulas, with results evaluated anew and kept as their own
+			// type: number, text, boolean or error.
 			foreach (IRow row2 in sheetAt)
 			{
 				foreach (ICell cell2 in row2)
 				{
 					if (cell2.CellType == CellType.Formula)
 					{
-						double numberValue = hSSFFormulaEvaluator.Evaluate(cell2).NumberValue;
-						cell2.SetCellValue(numberValue);
+						hSSFFormulaEvaluator.EvaluateFormulaCell(cell2);
 					}
 				}
 			}
@@ -135,8 +134,7 @@ namespace CSharpRPA.FileHelpers
 				{
 					if (cell2.CellType == CellType.Formula)
 					{
-						double numberValue = hSSFFormulaEvaluator.Evaluate(cell2).NumberValue;
-						cell2.SetCellValue(numberValue);
+						hSSFFormulaEvaluator.EvaluateFormulaCell(cell2);
 					}
 				}
 			}
