@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using CSharpRPA.UI;
 using Xunit;
 
@@ -17,8 +19,19 @@ public class MachineTests
     }
 
     [Fact]
-    public void ToastShow_ShowsABalloonWithoutError()
+    public void ToastShow_KeepsTheBalloonUpForTheDuration()
     {
-        ToastHelper.Show("Flow", "Finished", 1);
+        var show = new Thread(() => ToastHelper.Show("Flow", "Finished", 1));
+        show.Start();
+        // The balloon is an open form of its own while it is up; polled every 50 ms.
+        int polledUp = 0;
+        while (show.IsAlive)
+        {
+            if (Application.OpenForms.Count > 0) polledUp++;
+            Thread.Sleep(50);
+        }
+
+        Assert.InRange(polledUp, 10, 40);
+        Assert.Empty(Application.OpenForms);
     }
 }

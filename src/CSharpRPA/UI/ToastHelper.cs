@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CSharpRPA.UI;
@@ -12,6 +14,14 @@ public static class ToastHelper
         // duration is in seconds and ShowBalloonTip takes milliseconds, so 2 becomes 2000.
         notifyIcon.ShowBalloonTip(duration * 1000, title, message, ToolTipIcon.None);
 
+        // Disposing the icon takes its balloon down, so it stays for the duration, with the
+        // messages that draw the balloon handled meanwhile.
+        var shownUntil = DateTime.Now.AddSeconds(duration);
+        while (DateTime.Now < shownUntil)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
         notifyIcon.Dispose();
     }
 }
