@@ -29,12 +29,12 @@ namespace CSharpRPA.FileHelpers
                     // A Preferences file without a profile object throws here and lands in the
                     // empty catch.
                     JToken val = jsonObj["profile"]["exit_type"];
-                    if (!val.Equals("Normal"))
+                    if ((string)val != "Normal")
                     {
                         jsonObj["profile"]["exit_type"] = "Normal";
                         // The file is rewritten compact and then marked read-only, so ordinary
-                        // writes to it are refused afterwards. A later call's write to the
-                        // read-only file throws and is ignored.
+                        // writes to it are refused afterwards. A later call that finds another
+                        // exit type fails to write the read-only file, and that is ignored.
                         File.WriteAllText(path, jsonObj.ToString(Formatting.None));
                         FileInfo fileInfo = new FileInfo(path);
                         fileInfo.Attributes |= FileAttributes.ReadOnly;
@@ -53,7 +53,7 @@ namespace CSharpRPA.FileHelpers
                 {
                     JObject jsonObj = JObject.Parse(File.ReadAllText(path));
                     JToken val = jsonObj["profile"]["exit_type"];
-                    if (!val.Equals("Normal"))
+                    if ((string)val != "Normal")
                     {
                         jsonObj["profile"]["exit_type"] = "Normal";
                         File.WriteAllText(path, jsonObj.ToString(Formatting.None));
@@ -84,7 +84,7 @@ namespace CSharpRPA.FileHelpers
                 {
                     JObject jsonObj = JObject.Parse(File.ReadAllText(path));
                     JToken val = jsonObj["profile"]["exit_type"];
-                    if (!val.Equals("Normal"))
+                    if ((string)val != "Normal")
                     {
                         jsonObj["profile"]["exit_type"] = "Normal";
                         File.WriteAllText(path, jsonObj.ToString(Formatting.None));
@@ -97,7 +97,7 @@ namespace CSharpRPA.FileHelpers
                 {
                     JObject jsonObj = JObject.Parse(File.ReadAllText(path2));
                     JToken val = jsonObj["profile"]["exit_type"];
-                    if (!val.Equals("Normal"))
+                    if ((string)val != "Normal")
                     {
                         jsonObj["profile"]["exit_type"] = "Normal";
                         File.WriteAllText(path2, jsonObj.ToString(Formatting.None));

@@ -57,8 +57,8 @@ namespace CSharpRPA.FileHelpers
 				}
 				int newWidth = (int)((double)img.Width * maxRatio);
 				int newHeight = (int)((double)img.Height * maxRatio);
-				Bitmap bm = new Bitmap(newWidth, newHeight);
-				Graphics g = Graphics.FromImage(bm);
+				using Bitmap bm = new Bitmap(newWidth, newHeight);
+				using Graphics g = Graphics.FromImage(bm);
 				g.CompositingQuality = CompositingQuality.HighQuality;
 				g.SmoothingMode = SmoothingMode.HighQuality;
 				g.InterpolationMode = InterpolationMode.HighQualityBicubic;

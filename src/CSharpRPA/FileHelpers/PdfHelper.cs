@@ -18,7 +18,7 @@ namespace CSharpRPA.FileHelpers
         {
             List<string> imageFiles = new List<string>();
 
-            string dir = Path.GetDirectoryName(pdfFilePath);
+            string dir = Path.GetDirectoryName(Path.GetFullPath(pdfFilePath));
 
             if (!string.IsNullOrEmpty(targetFolder))
             {
@@ -70,7 +70,7 @@ namespace CSharpRPA.FileHelpers
 
         public static string ReadText(string filePath)
         {
-            Document document = new Document(filePath);
+            using Document document = new Document(filePath);
             TextAbsorber textAbsorber = new TextAbsorber();
             StringBuilder stringBuilder = new StringBuilder();
             foreach (var page in document.Pages)
@@ -87,7 +87,7 @@ namespace CSharpRPA.FileHelpers
         /// </summary>
         public static void DrawRect(string filePath)
         {
-            Document doc = new Document(filePath);
+            using Document doc = new Document(filePath);
             Page page = doc.Pages[1];
             Image image = new Image();
             image.File = @"C:\Users\sample\Downloads\rect.jpg";
@@ -103,12 +103,12 @@ namespace CSharpRPA.FileHelpers
             try
             {
                 List<string> outList = new List<string>();
-                Document doc = new Document(filePath);
+                using Document doc = new Document(filePath);
                 for (int pageNumber = 1; pageNumber <= doc.Pages.Count; pageNumber++)
                 {
                     if (doc.Pages[pageNumber] != null)
                     {
-                        Document splitedDoc = new Document();
+                        using Document splitedDoc = new Document();
                         splitedDoc.Pages.Add(doc.Pages[pageNumber]);
                         // Each page is saved beside the source as name_pN.pdf, e.g. page 2 of
                         // a.pdf becomes a_p2.pdf.
@@ -146,7 +146,7 @@ namespace CSharpRPA.FileHelpers
             }
 
             // Open PDF document
-            Document pdfDocument = new Document(input);
+            using Document pdfDocument = new Document(input);
             // Apply different optimization options
             Document.OptimizationOptions options = new Document.OptimizationOptions();
             options.CompressImages = true;
