@@ -68,6 +68,9 @@ public class WebhookServiceTests
         Assert.True((bool)dingBody["at"]["isAtAll"]);
         Assert.Equal(new[] { "13800000003", "@all" }, StandIns.Message("wecom", text)["text"]["mentioned_mobile_list"].ToObject<string[]>());
         Assert.Equal($"{Feishu["keyword"]} {text}", (string)StandIns.Message("feishu", text)["content"]["text"]);
+        // The signed timestamp is UTC milliseconds, also where daylight saving is in force.
+        long signedAt = (long)StandIns.Message("feishu", text)["timestamp"];
+        Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - signedAt, 0, 60_000);
     }
 
     [Fact]

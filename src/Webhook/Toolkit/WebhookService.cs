@@ -380,6 +380,7 @@ namespace Webhook.Toolkit
             }
 
             string[] normalImageFiles = new[] { ".jpg", ".png", ".jpeg" };
+            string sourcePath = filePath;
             // Large images are shrunk first, and the resized copy is what gets uploaded.
             if (normalImageFiles.Contains(Path.GetExtension(filePath).ToLower()))
             {
@@ -424,6 +425,12 @@ namespace Webhook.Toolkit
 
                 //读取文件到字节数组
                 byte[] fileBlob = File.ReadAllBytes(filePath);
+                // A resized copy is needed only for its bytes, so it and its own folder go now.
+                if (filePath != sourcePath)
+                {
+                    File.Delete(filePath);
+                    Directory.Delete(Path.GetDirectoryName(filePath));
+                }
 
                 //文件头
                 var strBuff = new StringBuilder();
@@ -505,9 +512,9 @@ namespace Webhook.Toolkit
                 var newWdith = (int)(image.Width * ratio);
                 var newHeight = (int)(image.Height * ratio);
 
-                Bitmap newImage = new Bitmap(newWdith, newHeight);
+                using Bitmap newImage = new Bitmap(newWdith, newHeight);
 
-                var tmpGraphics = Graphics.FromImage(newImage);
+                using var tmpGraphics = Graphics.FromImage(newImage);
                 tmpGraphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 tmpGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                 tmpGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -542,7 +549,8 @@ namespace Webhook.Toolkit
         /// <returns></returns>
         private long ToUTC(DateTime time)
         {
-            var startTime = TimeZoneInfo.Local.BaseUtcOffset;
+            // The offset in force now, daylight saving included, so the result is the UTC time.
+            var startTime = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
             DateTime dt_1970 = new DateTime(1970, 1, 1).Add(startTime);
 
             TimeSpan toNow = DateTime.Now.Subtract(dt_1970);
