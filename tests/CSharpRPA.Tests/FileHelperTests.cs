@@ -35,6 +35,11 @@ public class FileHelperTests
 
         Assert.Equal(Path.ChangeExtension(dlt, ".csv"), csv);
         Assert.Equal("a1,b,c" + Environment.NewLine + "x,y" + Environment.NewLine, File.ReadAllText(csv, Encoding.Default));
+
+        string upper = Path.Combine(TestFolder.Create(), "EXPORT.DLT");
+        File.WriteAllText(upper, "^a^b\n", Encoding.Default);
+        Assert.Equal(Path.ChangeExtension(upper, ".csv"), DltFileHelper.ToCsv(upper));
+        Assert.Equal("^a^b\n", File.ReadAllText(upper, Encoding.Default));
     }
 
     [Fact]

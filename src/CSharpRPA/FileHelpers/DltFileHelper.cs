@@ -34,7 +34,8 @@ namespace CSharpRPA.FileHelpers
 				line = string.Join(",", values);
 				stringBuilder.AppendLine(line);
 			}
-			string csvPath = path.Replace(".dlt", ".csv");
+			// The extension is changed in any case, so an EXPORT.DLT is never written over.
+			string csvPath = Path.ChangeExtension(path, ".csv");
 			File.WriteAllText(csvPath, stringBuilder.ToString(), gbk);
 			return csvPath;
 		}
