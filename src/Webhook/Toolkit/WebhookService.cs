@@ -27,27 +27,27 @@ namespace Webhook.Toolkit
         /// <summary>
         /// 构造方法
         /// </summary>
-        /// <param name="config">webhook的地址包含key/access_rtoken和其他webhook需要设置的参数</param>
+        /// <param name="config">webhook的地址包含key/access_token和其他webhook需要设置的参数</param>
         public WebhookService(WebhookConfig config)
         {
             Config = config;
-            IdentityType();
+            IdentifyType();
         }
 
         /// <summary>
         /// 构造方法
         /// </summary>
-        /// <param name="url">webhook的地址包含key/access_rtoken和其他webhook需要设置的参数</param>
+        /// <param name="url">webhook的地址包含key/access_token和其他webhook需要设置的参数</param>
         public WebhookService(string url)
         {
             Config.Url = url;
-            IdentityType();
+            IdentifyType();
         }
 
         /// <summary>
         /// 自动识别类型
         /// </summary>
-        private void IdentityType()
+        private void IdentifyType()
         {
             // The check is case-insensitive, and the first match wins. A URL matching none leaves
             // WebhookType as UnKnown. Config.Url must not be null.
@@ -134,21 +134,21 @@ namespace Webhook.Toolkit
                 var serverTimeStamp = ToUTC(DateTime.Now);
 
                 // The signed text is "<timestamp>\n<secret>", and the secret is also the HMAC key.
-                var newMsg = serverTimeStamp + "\n" + Config.Sign;
+                var stringToSign = serverTimeStamp + "\n" + Config.Sign;
 
-                var signData = GetHmac(newMsg, Config.Sign);
+                var signData = GetHmac(stringToSign, Config.Sign);
 
-                var salt = Convert.ToBase64String(signData);
+                var sign = Convert.ToBase64String(signData);
 
                 // This appends with '&', so the configured URL must already carry a query string.
                 // The timestamp is in milliseconds, and the same value is both signed and sent.
                 // The Base64 sign is URL-encoded, since a '+' in a query string reads as a space.
-                url += $"&timestamp={serverTimeStamp}&sign={System.Web.HttpUtility.UrlEncode(salt)}";
+                url += $"&timestamp={serverTimeStamp}&sign={System.Web.HttpUtility.UrlEncode(sign)}";
             }
 
             // The keyword and a space go in front of the text. Keyword "alert" with content "done"
             // gives "alert done". With no keyword the content is sent as is.
-            var replayContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}"; ;
+            var replyContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}";
 
             // An empty or null Mobile still yields a one-element list holding "", so atMobiles is
             // never an empty array.
@@ -159,7 +159,7 @@ namespace Webhook.Toolkit
             switch (messageType)
             {
                 case MessageType.TEXT:
-                    message = new { msgtype = "text", text = new { content = replayContent }, at = at };
+                    message = new { msgtype = "text", text = new { content = replyContent }, at = at };
                     break;
                 case MessageType.MARKDOWN:
                     message = new
@@ -175,7 +175,7 @@ namespace Webhook.Toolkit
                     break;
                 case MessageType.FILE:
 
-                    string ext = System.IO.Path.GetExtension(content);
+                    string ext = Path.GetExtension(content);
                     //钉钉文件消息仅支持图片，思路：先获取AccessToken然后上传文件获取Media_Id，使用@链接的形式发送文件
                     var acceptFile = new List<string>()
                         {
@@ -197,12 +197,12 @@ namespace Webhook.Toolkit
                             var mediaId = UploadDingFile(token, content);
 
                            
-                            var replayContents = $@" 。。![]({mediaId})";
+                            var imageMarkdown = $@" 。。![]({mediaId})";
 
                              // Sends the uploaded image as markdown with the media id as the image
                              // source and the file name as the title. The recursion signs again,
                              // so it gets a fresh timestamp.
-                             return SendDingMessage(replayContents, Path.GetFileNameWithoutExtension(content), MessageType.MARKDOWN, "");
+                             return SendDingMessage(imageMarkdown, Path.GetFileNameWithoutExtension(content), MessageType.MARKDOWN, "");
                         }
 
                     }
@@ -228,14 +228,14 @@ namespace Webhook.Toolkit
             string title = "",
             string filePath = "")
         {
-            var replayContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}";
+            var replyContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}";
 
             dynamic message = null;
 
             switch (messageType)
             {
                 case MessageType.TEXT:
-                    message = new { msgtype = "text", text = new { content = replayContent, mentioned_mobile_list = (Config.Mobile ?? "").Split(',').ToList() } };
+                    message = new { msgtype = "text", text = new { content = replyContent, mentioned_mobile_list = (Config.Mobile ?? "").Split(',').ToList() } };
                     if (Config.AtAll)
                     {
                         // mentioned_mobile_list holds the same List instance that gets serialized,
@@ -246,8 +246,8 @@ namespace Webhook.Toolkit
                     break;
                 case MessageType.MARKDOWN:
                     // The title, when given, becomes the first line of the markdown body.
-                    var sb = string.IsNullOrEmpty(title) ? "" : title + Environment.NewLine;
-                    message = new { msgtype = "markdown", markdown = new { content = sb + content } };
+                    var titleLine = string.IsNullOrEmpty(title) ? "" : title + Environment.NewLine;
+                    message = new { msgtype = "markdown", markdown = new { content = titleLine + content } };
                     break;
                 case MessageType.FILE:
                     try
@@ -315,13 +315,13 @@ namespace Webhook.Toolkit
             {
                 timestamp = ToUTC(DateTime.Now);
 
-                var newMsg = timestamp.ToString() + "\n" + Config.Sign;
+                var stringToSign = timestamp + "\n" + Config.Sign;
 
-                var signData = GetHmac(newMsg, Config.Sign);
+                var signData = GetHmac(stringToSign, Config.Sign);
 
                 sign = Convert.ToBase64String(signData);
             }
-            var replayContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}"; ;
+            var replyContent = $@"{Config.Keyword}{(string.IsNullOrEmpty(Config.Keyword) ? "" : " ")}{content}";
 
             var at = new { atMobiles = (Config.Mobile ?? "").Split(',').ToList(), isAtAll = Config.AtAll };
 
@@ -339,7 +339,7 @@ namespace Webhook.Toolkit
                             timestamp = timestamp,
                             sign = sign,
                             msg_type = "text",
-                            content = new { text = replayContent }
+                            content = new { text = replyContent }
                         };
                     }
                     else
@@ -347,7 +347,7 @@ namespace Webhook.Toolkit
                         message = new
                         {
                             msg_type = "text",
-                            content = new { text = replayContent }
+                            content = new { text = replyContent }
                         };
                     }
 
@@ -390,18 +390,18 @@ namespace Webhook.Toolkit
 
             //获取Key
             Uri myUri = new Uri(Config.Url);
-            var list = System.Web.HttpUtility.ParseQueryString(myUri.Query);
-            var m = new Dictionary<string, string>();
-            foreach (var item in list)
+            var query = System.Web.HttpUtility.ParseQueryString(myUri.Query);
+            var queryValues = new Dictionary<string, string>();
+            foreach (var item in query)
             {
                 // Query keys are upper-cased so "key" matches in any casing. Two keys that differ
                 // only by case make Add throw.
-                m.Add(item.ToString().ToUpper(), list[item.ToString()]);
+                queryValues.Add(item.ToString().ToUpper(), query[item.ToString()]);
             }
             var key = string.Empty;
-            if (m.ContainsKey("KEY"))
+            if (queryValues.ContainsKey("KEY"))
             {
-                key = m["KEY"];
+                key = queryValues["KEY"];
             }
             // Throws when the URL has no key parameter, because the upload address is built from
             // that key.
@@ -414,7 +414,7 @@ namespace Webhook.Toolkit
             var uploadUrl = $"https://qyapi.weixin.qq.com/cgi-bin/webhook/upload_media?key={key}&type=file";
 
             // 生成随机字符串
-            String boundary = System.Guid.NewGuid().ToString().Substring(15);
+            String boundary = Guid.NewGuid().ToString().Substring(15);
             // 控制字符
             String beginBoundary = "---------------------------" + boundary;
             String endBoundary = "---------------------------" + boundary + "--";
@@ -444,18 +444,18 @@ namespace Webhook.Toolkit
                 strBuff.Append("\r\n");
 
                 //转字节
-                var buff0 = System.Text.Encoding.UTF8.GetBytes(strBuff.ToString());
-                var buff2 = System.Text.Encoding.UTF8.GetBytes("\r\n" + endBoundary + "\r\n");
+                var header = Encoding.UTF8.GetBytes(strBuff.ToString());
+                var footer = Encoding.UTF8.GetBytes("\r\n" + endBoundary + "\r\n");
 
                 // 定义缓存（缓存 = 头+文件+尾）
-                Byte[] buff = new Byte[buff0.Length + fileBlob.Length + buff2.Length];
+                byte[] body = new byte[header.Length + fileBlob.Length + footer.Length];
 
                 // 将头、尾、文件数据拷入缓存
-                buff0.CopyTo(buff, 0);
-                fileBlob.CopyTo(buff, buff0.Length);
-                buff2.CopyTo(buff, buff.Length - buff2.Length);
+                header.CopyTo(body, 0);
+                fileBlob.CopyTo(body, header.Length);
+                footer.CopyTo(body, body.Length - footer.Length);
 
-                var byteContent = new ByteArrayContent(buff);
+                var byteContent = new ByteArrayContent(body);
                 // The boundary parameter is 25 dashes plus the GUID tail, and each delimiter line
                 // in the body is 27 dashes, i.e. the required "--" prefix plus that parameter.
                 // Change both together or the server cannot split the parts.
@@ -491,7 +491,7 @@ namespace Webhook.Toolkit
             //将源图片读取到内存中
             byte[] bytes = File.ReadAllBytes(sourcePath);
             MemoryStream memoryStream = new MemoryStream(bytes);
-            using (var image = System.Drawing.Image.FromStream(memoryStream))
+            using (var image = Image.FromStream(memoryStream))
             {
                 // Images narrower than 1500 pixels are uploaded as they are, and the source path
                 // is returned unchanged.
@@ -509,17 +509,17 @@ namespace Webhook.Toolkit
                 }
                 //计算等比缩放的宽度和高度
                 var ratio = 1500.0 / image.Width;
-                var newWdith = (int)(image.Width * ratio);
+                var newWidth = (int)(image.Width * ratio);
                 var newHeight = (int)(image.Height * ratio);
 
-                using Bitmap newImage = new Bitmap(newWdith, newHeight);
+                using Bitmap newImage = new Bitmap(newWidth, newHeight);
 
-                using var tmpGraphics = Graphics.FromImage(newImage);
-                tmpGraphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                tmpGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                tmpGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                Rectangle destRect = new Rectangle(0, 0, newWdith, newHeight);
-                tmpGraphics.DrawImage(image, destRect);
+                using var graphics = Graphics.FromImage(newImage);
+                graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                Rectangle destRect = new Rectangle(0, 0, newWidth, newHeight);
+                graphics.DrawImage(image, destRect);
 
                 // Saves in the source image's own format, so the extension still matches the
                 // content.
@@ -537,8 +537,7 @@ namespace Webhook.Toolkit
             // HMAC-SHA256 over UTF-8 bytes gives 32 bytes, which is 44 characters in Base64.
             using (HMACSHA256 hasher = new HMACSHA256(secretBytes))
             {
-                byte[] hmacBytes = hasher.ComputeHash(dataBytes);
-                return hmacBytes;
+                return hasher.ComputeHash(dataBytes);
             }
         }
 
@@ -550,10 +549,10 @@ namespace Webhook.Toolkit
         private long ToUTC(DateTime time)
         {
             // The offset in force now, daylight saving included, so the result is the UTC time.
-            var startTime = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-            DateTime dt_1970 = new DateTime(1970, 1, 1).Add(startTime);
+            var utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            DateTime epoch = new DateTime(1970, 1, 1).Add(utcOffset);
 
-            TimeSpan toNow = DateTime.Now.Subtract(dt_1970);
+            TimeSpan toNow = DateTime.Now.Subtract(epoch);
             return (long)toNow.TotalMilliseconds;
         }
 
@@ -562,7 +561,7 @@ namespace Webhook.Toolkit
         /// </summary>
         /// <param name="text"></param>
         /// <returns></returns>
-        public System.IO.Stream GetStreamFromString(string text)
+        public Stream GetStreamFromString(string text)
         {
             MemoryStream stream = new MemoryStream();
             // The writer is not disposed, because disposing it would close the returned stream.
@@ -599,9 +598,9 @@ namespace Webhook.Toolkit
                     // isn't JSON, becomes Code -1 with the exception message.
                     client.Timeout = TimeSpan.FromMinutes(3);
                     var content = new StringContent(data, Encoding.UTF8, "application/json");
-                    var responseString = client.PostAsync(webHookUrl, content).Result;
-                    var result = responseString.Content.ReadAsStringAsync().Result;
-                    var response = JsonConvert.DeserializeObject<WebhookResponse>(result);
+                    var httpResponse = client.PostAsync(webHookUrl, content).Result;
+                    var responseBody = httpResponse.Content.ReadAsStringAsync().Result;
+                    var response = JsonConvert.DeserializeObject<WebhookResponse>(responseBody);
                     // Only non-zero codes that carry a message are logged. The response is
                     // returned either way.
                     if (response.Code != 0 && !string.IsNullOrEmpty(response.Message))
@@ -712,7 +711,7 @@ namespace Webhook.Toolkit
                         }
                         else
                         {
-                            System.Console.WriteLine("Failed to upload. Status code: " + response.StatusCode);
+                            Console.WriteLine("Failed to upload. Status code: " + response.StatusCode);
 
                             return null;
                         }
