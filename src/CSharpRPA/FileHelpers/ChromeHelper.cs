@@ -126,9 +126,9 @@ namespace CSharpRPA.FileHelpers
                 string installPath = Directory.GetParent(exeFile).Parent.FullName;
                 // Unlike DisablePrompt, this reads the requested profile's Preferences file.
                 string path = Path.Combine(installPath, "User Data", profile, "Preferences");
-                if (System.IO.File.Exists(path))
+                if (File.Exists(path))
                 {
-                    JObject jsonObj = JObject.Parse(System.IO.File.ReadAllText(path));
+                    JObject jsonObj = JObject.Parse(File.ReadAllText(path));
                     JToken val = jsonObj["browser"]["window_placement"]["maximized"];
                     // bool.Parse accepts the True/False text that a JSON boolean token prints as.
                     return bool.Parse(val.ToString());

@@ -39,24 +39,24 @@ namespace CSharpRPA.FileHelpers
 				{
 					if (img.Width > img.Height)
 					{
-						maxRatio = (double)(screenWidth - 400) / (double)img.Width;
+						maxRatio = (double)(screenWidth - 400) / img.Width;
 					}
 					else
 					{
-						maxRatio = (double)(screenHeight - 300) / (double)img.Height;
+						maxRatio = (double)(screenHeight - 300) / img.Height;
 					}
 				}
 				// A fresh GUID folder under %temp%\rpa keeps the original file name without
 				// overwriting earlier copies.
-				string sourceFile = "%temp%\\rpa\\" + Guid.NewGuid().ToString("N") + "\\" + Path.GetFileName(sourcePath);
-				fileName = Environment.ExpandEnvironmentVariables(sourceFile);
+				string tempPath = "%temp%\\rpa\\" + Guid.NewGuid().ToString("N") + "\\" + Path.GetFileName(sourcePath);
+				fileName = Environment.ExpandEnvironmentVariables(tempPath);
 				string directory = Path.GetDirectoryName(fileName);
 				if (!Directory.Exists(directory))
 				{
 					Directory.CreateDirectory(directory);
 				}
-				int newWidth = (int)((double)img.Width * maxRatio);
-				int newHeight = (int)((double)img.Height * maxRatio);
+				int newWidth = (int)(img.Width * maxRatio);
+				int newHeight = (int)(img.Height * maxRatio);
 				using Bitmap bm = new Bitmap(newWidth, newHeight);
 				using Graphics g = Graphics.FromImage(bm);
 				g.CompositingQuality = CompositingQuality.HighQuality;

@@ -16,10 +16,9 @@ namespace CSharpRPA.FileHelpers
 				return;
 			}
 			Helper.WriteLine("将要删除路径【" + directory + "】下匹配【" + searchPattern + "】的文件");
-			string[] array = Directory.GetFiles(directory, searchPattern);
-			Helper.WriteLine($"匹配{array.Length}个文件");
-			string[] array2 = array;
-			foreach (string file in array2)
+			string[] files = Directory.GetFiles(directory, searchPattern);
+			Helper.WriteLine($"匹配{files.Length}个文件");
+			foreach (string file in files)
 			{
 				try
 				{

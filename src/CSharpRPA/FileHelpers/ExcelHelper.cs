@@ -26,18 +26,18 @@ namespace CSharpRPA.FileHelpers
 			Thread.Sleep(200);
 			using FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite);
 			HSSFWorkbook hssfWorkbook = new HSSFWorkbook(file);
-			ISheet sheetAt = hssfWorkbook.GetSheetAt(sheetIndex);
-			JArray jArray = JArray.Parse(tableData);
-			for (int i = 0; i < jArray.Count; i++)
+			ISheet sheet = hssfWorkbook.GetSheetAt(sheetIndex);
+			JArray rows = JArray.Parse(tableData);
+			for (int i = 0; i < rows.Count; i++)
 			{
-				JArray jArray2 = jArray[i] as JArray;
-				for (int j = 0; j < jArray2.Count; j++)
+				JArray cells = rows[i] as JArray;
+				for (int j = 0; j < cells.Count; j++)
 				{
-					TableCell tableCell = jArray2[j].ToObject<TableCell>();
-					IRow row = sheetAt.GetRow(startRow + i);
+					TableCell tableCell = cells[j].ToObject<TableCell>();
+					IRow row = sheet.GetRow(startRow + i);
 					if (row == null)
 					{
-						row = sheetAt.CreateRow(startRow + i);
+						row = sheet.CreateRow(startRow + i);
 					}
 					ICell cell = row.GetCell(startCol + j);
 					if (cell == null)
@@ -69,13 +69,13 @@ namespace CSharpRPA.FileHelpers
 			HSSFFormulaEvaluator hSSFFormulaEvaluator = new HSSFFormulaEvaluator(hssfWorkbook);
 			// Formula cells keep their formulas, with results evaluated anew and kept as their own
 			// type: number, text, boolean or error.
-			foreach (IRow row2 in sheetAt)
+			foreach (IRow sheetRow in sheet)
 			{
-				foreach (ICell cell2 in row2)
+				foreach (ICell sheetCell in sheetRow)
 				{
-					if (cell2.CellType == CellType.Formula)
+					if (sheetCell.CellType == CellType.Formula)
 					{
-						hSSFFormulaEvaluator.EvaluateFormulaCell(cell2);
+						hSSFFormulaEvaluator.EvaluateFormulaCell(sheetCell);
 					}
 				}
 			}
@@ -130,11 +130,11 @@ namespace CSharpRPA.FileHelpers
 			HSSFFormulaEvaluator hSSFFormulaEvaluator = new HSSFFormulaEvaluator(hssfWorkbook);
 			foreach (IRow row in sheet)
 			{
-				foreach (ICell cell2 in row)
+				foreach (ICell sheetCell in row)
 				{
-					if (cell2.CellType == CellType.Formula)
+					if (sheetCell.CellType == CellType.Formula)
 					{
-						hSSFFormulaEvaluator.EvaluateFormulaCell(cell2);
+						hSSFFormulaEvaluator.EvaluateFormulaCell(sheetCell);
 					}
 				}
 			}
@@ -154,18 +154,18 @@ namespace CSharpRPA.FileHelpers
 			Thread.Sleep(200);
 			using FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite);
 			HSSFWorkbook hssfWorkbook = new HSSFWorkbook(file);
-			ISheet sheetAt = hssfWorkbook.GetSheetAt(sheetIndex);
+			ISheet sheet = hssfWorkbook.GetSheetAt(sheetIndex);
 			for (int i = 0; i < count; i++)
 			{
-				IRow row = sheetAt.GetRow(startRow);
+				IRow row = sheet.GetRow(startRow);
 				if (row != null)
 				{
-					sheetAt.RemoveRow(row);
+					sheet.RemoveRow(row);
 				}
-				int lastRowNum = sheetAt.LastRowNum;
+				int lastRowNum = sheet.LastRowNum;
 				if (startRow >= 0 && startRow < lastRowNum)
 				{
-					sheetAt.ShiftRows(startRow + 1, lastRowNum, -1);
+					sheet.ShiftRows(startRow + 1, lastRowNum, -1);
 				}
 			}
 			using FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
@@ -300,10 +300,10 @@ namespace CSharpRPA.FileHelpers
 		/// </summary>
 		public static void KillExcel()
 		{
-			Process[] array = Process.GetProcessesByName("excel");
-			for (int i = 0; i < array.Length; i++)
+			Process[] processes = Process.GetProcessesByName("excel");
+			for (int i = 0; i < processes.Length; i++)
 			{
-				Process process = array[i];
+				Process process = processes[i];
 				try
 				{
 					process.Kill();

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CSharpRPA;
 
 namespace CSharpRPA.FileHelpers
 {
@@ -36,9 +35,9 @@ namespace CSharpRPA.FileHelpers
 
 		public string GetDownloadFilePath()
 		{
-			string dltFilePath = string.Empty;
+			string downloadFilePath = string.Empty;
 			// The timeout runs from construction (EntryTime), not from the start of this call.
-			while ((DateTime.Now - EntryTime).TotalSeconds < (double)TimeoutSeconds && string.IsNullOrEmpty(dltFilePath))
+			while ((DateTime.Now - EntryTime).TotalSeconds < TimeoutSeconds && string.IsNullOrEmpty(downloadFilePath))
 			{
 				DirectoryInfo directoryInfo = new DirectoryInfo(DownloadFolder);
 				FileInfo[] files = directoryInfo.GetFiles();
@@ -53,27 +52,27 @@ namespace CSharpRPA.FileHelpers
                         // Each listed extension is matched, untrimmed, as a substring of the
                         // lowercased file extension, so "xls" matches both .xls and .xlsx. The
                         // first match in listing order wins, not the newest.
-                        if (Extensions.Split(',').Any((string ext) => item.Extension.ToLower().Contains(ext)))
+                        if (Extensions.Split(',').Any(ext => item.Extension.ToLower().Contains(ext)))
                         {
-                            dltFilePath = Path.Combine(DownloadFolder, item.Name);
-                            Helper.WriteLine("下载文件：" + dltFilePath);
+                            downloadFilePath = Path.Combine(DownloadFolder, item.Name);
+                            Helper.WriteLine("下载文件：" + downloadFilePath);
                             break;
                         }
                     }
 					else
 					{
-						dltFilePath = Path.Combine(DownloadFolder, item.Name);
+						downloadFilePath = Path.Combine(DownloadFolder, item.Name);
 						break;
 					}
 				}
 				// The one-second pause also runs after a match, before returning.
 				Thread.Sleep(1000);
 			}
-			if (string.IsNullOrEmpty(dltFilePath))
+			if (string.IsNullOrEmpty(downloadFilePath))
 			{
 				throw new TimeoutException($"超时:未发现新文件在目录{DownloadFolder}下");
 			}
-			return dltFilePath;
+			return downloadFilePath;
 		}
 	}
 }

@@ -38,7 +38,7 @@ namespace CSharpRPA.FileHelpers
             using (Document doc = new Document(pdfFilePath))
             {
                 // Aspose page collections start at 1, so the loop runs from 1 to Count inclusive.
-                for (int pageCount = 1; pageCount <= doc.Pages.Count; pageCount++)
+                for (int pageNumber = 1; pageNumber <= doc.Pages.Count; pageNumber++)
                 {
                     string imagePath = string.Empty;
 
@@ -49,13 +49,13 @@ namespace CSharpRPA.FileHelpers
                     }
                     else
                     {
-                        imagePath = Path.Combine(dir, string.Format(nameTemplate, string.Format("-{0}", pageCount)));
+                        imagePath = Path.Combine(dir, string.Format(nameTemplate, string.Format("-{0}", pageNumber)));
                     }
 
                     // FileMode.Create overwrites any image already at this path.
                     using (FileStream fileStream = new FileStream(imagePath, FileMode.Create))
                     {
-                        Page page = doc.Pages[pageCount];
+                        Page page = doc.Pages[pageNumber];
                         Resolution resolution = new Resolution(300);
                         JpegDevice jpegDevice = new JpegDevice(resolution, 100);
                         jpegDevice.Process(page, fileStream);
@@ -108,8 +108,8 @@ namespace CSharpRPA.FileHelpers
                 {
                     if (doc.Pages[pageNumber] != null)
                     {
-                        using Document splitedDoc = new Document();
-                        splitedDoc.Pages.Add(doc.Pages[pageNumber]);
+                        using Document pageDocument = new Document();
+                        pageDocument.Pages.Add(doc.Pages[pageNumber]);
                         // Each page is saved beside the source as name_pN.pdf, e.g. page 2 of
                         // a.pdf becomes a_p2.pdf.
                         string savePath = Path.Combine(Path.GetDirectoryName(filePath), $"{Path.GetFileNameWithoutExtension(filePath)}_p{pageNumber}.pdf");
@@ -123,7 +123,7 @@ namespace CSharpRPA.FileHelpers
                             }
                             File.Move(savePath, savePath + ".bak");
                         }
-                        splitedDoc.Save(savePath);
+                        pageDocument.Save(savePath);
                         outList.Add(savePath);
                     }
                 }

@@ -72,8 +72,7 @@ namespace CSharpRPA.FileHelpers
 					using (FileStream fileStream = File.OpenRead(localFilePath))
 					{
 						sftpClient.UploadFile(fileStream, remotePath);
-						bool flag = sftpClient.Exists(remotePath);
-						if (flag)
+						if (sftpClient.Exists(remotePath))
 						{
 							Helper.WriteLine("文件上传成功 - " + remotePath);
 							return true;
