@@ -10,7 +10,7 @@ namespace CSharpRPA.SerialHelpers
     {
         public SerialPort CSerialPort { get; set; }
         private readonly ConcurrentQueue<byte[]> _messageQueue = new ConcurrentQueue<byte[]>();
-        private readonly System.Threading.EventWaitHandle _messageWaitHandle = new AutoResetEvent(false);
+        private readonly EventWaitHandle _messageWaitHandle = new AutoResetEvent(false);
         private int _receiveCount = 0;
         public int ReceiveCount
         {
@@ -30,7 +30,7 @@ namespace CSharpRPA.SerialHelpers
         public SerialPort Connect(string portNumber = null, int baudRate = 9600, Parity parity = Parity.None, int dataBits = 8, StopBits stopBits = StopBits.One)
         {
 
-            var ports = System.IO.Ports.SerialPort.GetPortNames().ToArray();
+            var ports = SerialPort.GetPortNames();
             if(ports.Length == 0)
             {
                 Helper.WriteLine($"没有可用的串口，请检查设备连接");
@@ -40,7 +40,7 @@ namespace CSharpRPA.SerialHelpers
             {
                 portNumber = ports[0];
             }
-            else if (!string.IsNullOrEmpty(portNumber) && !ports.Contains(portNumber))
+            else if (!ports.Contains(portNumber))
             {
                 Helper.WriteLine($"没有可用的串口，请检查设备连接");
                 return null;
@@ -58,7 +58,7 @@ namespace CSharpRPA.SerialHelpers
                 
                 return CSerialPort;
             }
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
                 throw new Exception("请确认端口是否占用");
             }

@@ -177,9 +177,9 @@ public class UsbClient : UsbServerBase
     private string ConvertPortName(string port)
     {
         //若="sxmh16mr", 且port为数字，则需要进行转换
-        if (DeviceType == "sxmh16mr" && int.TryParse(port, out var sIdx) && sIdx >= 1 && sIdx <= PortNameList.Count)
+        if (DeviceType == "sxmh16mr" && int.TryParse(port, out var portNumber) && portNumber >= 1 && portNumber <= PortNameList.Count)
         {
-            port = PortNameList[sIdx - 1];
+            port = PortNameList[portNumber - 1];
         }
         return port;
     }
@@ -188,22 +188,22 @@ public class UsbClient : UsbServerBase
     {
         var retryCount = 0;
         UsbResponse result = null;
-        string isHttps = string.Empty;
+        string httpsQuery = string.Empty;
         // sxmh52 URLs get no query. Others get apionly, plus https=1 only when USE_HTTPS is "1",
         // for example "...connect?apionly=0&https=1".
         if (DeviceType != "sxmh52")
         {
             if (USE_HTTPS == "1")
             {
-                isHttps = "&https=1";
+                httpsQuery = "&https=1";
             }
             if (url.Contains("?"))
             {
-                url = $"{url}&apionly={API_ONLY}{isHttps}";
+                url = $"{url}&apionly={API_ONLY}{httpsQuery}";
             }
             else
             {
-                url = $"{url}?apionly={API_ONLY}{isHttps}";
+                url = $"{url}?apionly={API_ONLY}{httpsQuery}";
             }
         }
         Helper.WriteLine(url);
@@ -388,7 +388,6 @@ public class UsbClient : UsbServerBase
     /// </summary>
     private void Logout(string cookie)
     {
-        string errorMessage = string.Empty;
         string url = "http://" + USB_SERVER_IP + "/user_authorize/logout";
         try
         {
