@@ -8,25 +8,25 @@ namespace CSharpRPA.UsbServer;
 public class DeviceItem
 {
 
-    [Newtonsoft.Json.JsonProperty("VID_PID")]
+    [JsonProperty("VID_PID")]
     public string VidPid { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("busdevice")]
+    [JsonProperty("busdevice")]
     public string Busdevice { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("claim_port")]
+    [JsonProperty("claim_port")]
     public string ClaimPort { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("descrip")]
+    [JsonProperty("descrip")]
     public string Descrip { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("name")]
+    [JsonProperty("name")]
     public string Name { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("port")]
+    [JsonProperty("port")]
     public string Port { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("state")]
+    [JsonProperty("state")]
     public string State { get; set; }
 
     /// <summary>
@@ -35,6 +35,6 @@ public class DeviceItem
     /// </summary>
     public PortStatus Status { get => (PortStatus)int.Parse(State); }
 
-    [Newtonsoft.Json.JsonProperty("ip")]
+    [JsonProperty("ip")]
     public string[] IP { get; set; }
 }

@@ -7,9 +7,9 @@ namespace CSharpRPA.UsbServer;
 /// </summary>
 public class GetDeviceListRequest
 {
-    [Newtonsoft.Json.JsonProperty("usbserver_ip")]
+    [JsonProperty("usbserver_ip")]
     public string UsbServerIP { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usbweb_port")]
+    [JsonProperty("usbweb_port")]
     public string UsbWebPort { get; set; }
 }

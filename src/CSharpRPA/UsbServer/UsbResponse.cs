@@ -1,11 +1,11 @@
-using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
 using System.Collections.Generic;
 
 namespace CSharpRPA.UsbServer;
 
 public class UsbResponse
 {
-    [Newtonsoft.Json.JsonProperty("code")]
+    [JsonProperty("code")]
     public string Code { get; set; }
 
     /// <summary>
@@ -13,13 +13,13 @@ public class UsbResponse
     /// </summary>
     public bool IsSuccess { get => Code == "0"; }
 
-    [Newtonsoft.Json.JsonProperty("message")]
+    [JsonProperty("message")]
     public string Message { get; set; }
 
     /// <summary>
     /// The JSON key is spelled "deviecList" and must stay that way to bind.
     /// </summary>
-    [Newtonsoft.Json.JsonProperty("deviecList")]
+    [JsonProperty("deviecList")]
     public List<DeviceItem> DeviecList { get; set; }
 
     public List<string> StackMessage { get; set; } = new List<string>();

@@ -7,21 +7,21 @@ namespace CSharpRPA.UsbServer;
 /// </summary>
 public class UsbServer52ConnectRequest : UsbServerRequest
 {
-    [Newtonsoft.Json.JsonProperty("usb_port_connected")]
+    [JsonProperty("usb_port_connected")]
     public int UsbPortConnected { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb52_port")]
+    [JsonProperty("usb52_port")]
     public string Usb52Port { get; set; }
 }
 
 public class UsbServerNon52ConnectRequest : UsbServerRequest
 {
-    [Newtonsoft.Json.JsonProperty("usb_port_connected")]
+    [JsonProperty("usb_port_connected")]
     public int UsbPortConnected { get; set; }
 }
 
 public class UsbServerConnectRequest : UsbServerRequest
 {
-    [Newtonsoft.Json.JsonProperty("usb_port_connected")]
+    [JsonProperty("usb_port_connected")]
     public int UsbPortConnected { get; set; }
 }

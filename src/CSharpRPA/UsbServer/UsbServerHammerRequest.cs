@@ -4,16 +4,16 @@ namespace CSharpRPA.UsbServer;
 
 public class UsbServerHammerRequest
 {
-    [Newtonsoft.Json.JsonProperty("usbserver_ip")]
+    [JsonProperty("usbserver_ip")]
     public string UsbServerIP { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usbweb_port")]
+    [JsonProperty("usbweb_port")]
     public string UsbWebPort { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb_port_number")]
+    [JsonProperty("usb_port_number")]
     public string UsbPortNumber { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usbserver_port")]
+    [JsonProperty("usbserver_port")]
     public string UsbServerPort { get; set; }
 }
 
@@ -23,6 +23,6 @@ public class UsbServerHammerRequest
 /// </summary>
 public class USHammerRequest : UsbServerHammerRequest
 {
-    [Newtonsoft.Json.JsonProperty("token")]
+    [JsonProperty("token")]
     public string Token { get; set; }
 }

@@ -7,21 +7,21 @@ namespace CSharpRPA.UsbServer;
 /// </summary>
 public class UsbServerRequest
 {
-    [Newtonsoft.Json.JsonProperty("usbserver_ip")]
+    [JsonProperty("usbserver_ip")]
     public string UsbServerIP { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usbserver_port")]
+    [JsonProperty("usbserver_port")]
     public string UsbServerPort { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usbweb_port")]
+    [JsonProperty("usbweb_port")]
     public string UsbWebPort { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb_port_number")]
+    [JsonProperty("usb_port_number")]
     public string UsbPortNumber { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb_server_password")]
+    [JsonProperty("usb_server_password")]
     public string UsbServerPassword { get; set; } = "";
 
-    [Newtonsoft.Json.JsonProperty("usb_port_password")]
+    [JsonProperty("usb_port_password")]
     public string UsbPortPassword { get; set; } = "";
 }

@@ -7,15 +7,15 @@ namespace CSharpRPA.UsbServer;
 /// </summary>
 public class UsbServerRpaResponse
 {
-    [Newtonsoft.Json.JsonProperty("code")]
+    [JsonProperty("code")]
     public string Code { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb_port_connected")]
+    [JsonProperty("usb_port_connected")]
     public string UsbPortConnected { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("message")]
+    [JsonProperty("message")]
     public string Message { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("usb_port_plugged")]
+    [JsonProperty("usb_port_plugged")]
     public int UsbPortPlugged { get; set; }
 }

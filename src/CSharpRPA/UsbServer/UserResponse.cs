@@ -4,7 +4,7 @@ namespace CSharpRPA.UsbServer;
 
 public class UserResponse
 {
-    [Newtonsoft.Json.JsonProperty("status")]
+    [JsonProperty("status")]
     public int Status { get; set; }
 
     /// <summary>
@@ -12,13 +12,13 @@ public class UserResponse
     /// </summary>
     public bool IsSuccess { get => Status == 1; }
 
-    [Newtonsoft.Json.JsonProperty("session_name")]
+    [JsonProperty("session_name")]
     public string SessionName { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("sessid")]
+    [JsonProperty("sessid")]
     public string SessId { get; set; }
 
-    [Newtonsoft.Json.JsonProperty("token")]
+    [JsonProperty("token")]
     public string Token { get; set; }
 
     /// <summary>
